@@ -356,6 +356,8 @@ namespace _3DKATE_OrientationViewer
             btnStart.IsEnabled = false;
             btnStop.IsEnabled = false;
             btnRewind.IsEnabled = false;
+            scrollIndex.IsEnabled = false;
+            scrollSpeed.IsEnabled = false;
             rbtnBlack.IsEnabled = false;
             rbtnWhite.IsEnabled = false;
             rbtnGreen.IsEnabled = false;
