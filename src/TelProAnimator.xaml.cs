@@ -39,8 +39,8 @@ namespace _3DKATE_OrientationViewer
         string [] CSVDtata = new string[1000000];
         Int32 CSVDataLength = 0;
         /// <summary>
-        /// Stride between data rows in the flat array; a row with a different field count would
-        /// shift every row after it.
+        /// Stride between data rows in the flat array, set from the file's column count; a row with
+        /// a different field count would shift every row after it.
         /// </summary>
         Int32 ColumnCount = 36;
         Int32 RowCount = 0;
@@ -66,16 +66,21 @@ namespace _3DKATE_OrientationViewer
         Int32 startTimeIndex;
         Int32 currentTime_ms;
         /// <summary>
-        /// Wall-clock milliseconds per row in real-time mode; only ParseCSVData sets it, and only
-        /// when a zero-time row is found.
+        /// Wall-clock milliseconds per row in real-time mode; ParseCSVData sets it again when a
+        /// zero-time row is found.
         /// </summary>
-        Int32 simTimeInc_ms;
+        Int32 simTimeInc_ms = 10;
 
         /// <summary>
         /// True while the playback loop runs; the scroll handlers use it to tell the loop's own bar
         /// updates from user moves.
         /// </summary>
         Boolean DisplayFWD = false;
+        /// <summary>
+        /// True from the start of the playback loop until it ends, so Start while it runs resumes
+        /// that loop instead of starting a second one.
+        /// </summary>
+        Boolean PlaybackRunning = false;
         Boolean UsableFileFormat = false;
         Boolean RealTimeDisplay = false;
 
@@ -349,10 +354,12 @@ namespace _3DKATE_OrientationViewer
 
         }
         /// <summary>
-        /// Clears every data label so nothing from a previously loaded file stays on screen.
+        /// Stops playback and clears every data label so nothing from a previously loaded file
+        /// stays on screen.
         /// </summary>
         void DisableUI()
         {
+            DisplayFWD = false;
             btnStart.IsEnabled = false;
             btnStop.IsEnabled = false;
             btnRewind.IsEnabled = false;
@@ -399,12 +406,13 @@ namespace _3DKATE_OrientationViewer
             {
                 //Processing row
                 string[] fields = parser.ReadFields();
-                foreach (string field in fields)
+                foreach (string field in fields.Take(1000000 - icount))
                 {
                     CSVDtata[icount] = field;
                     icount++;
                 }
             }
+            parser.Close();
             // Number of fields read; fields past it may hold data from an earlier, larger file.
             CSVDataLength = icount;
         }
@@ -442,6 +450,8 @@ namespace _3DKATE_OrientationViewer
             if (FileType == 1 && (((int)FileColumns >= MinFileColumns)))
             {
                 UsableFileFormat = true;
+                ColumnCount = (Int32)FileColumns;
+                TimeSwitchIndex = 0;
 
                 if (float.TryParse(CSVDtata[ApogeeTimeIndex], out ApogeeTime)) { }
                 if (float.TryParse(CSVDtata[Stage1BOTimeIndex], out Stage1BOTime)) { }
@@ -453,7 +463,7 @@ namespace _3DKATE_OrientationViewer
                 if (float.TryParse(CSVDtata[LandedTimeIndex], out LandingTime)) { }
 
                 // data rows start after the header
-                for (i = LastHeaderIndex + 1; i < CSVDataLength; i += ColumnCount)
+                for (i = LastHeaderIndex + 1; i + ColumnCount <= CSVDataLength; i += ColumnCount)
                 {
 
                     // With LastHeaderIndex 395 and a stride of 36, row 0 starts at field 396 and
@@ -724,8 +734,9 @@ namespace _3DKATE_OrientationViewer
 
         /// <summary>
         /// Normalising first lets the row's raw components be any length, e.g. (2,0,0,0) becomes
-        /// (1,0,0,0); the transform is rebuilt from scratch each step with scale, offset and a -90
-        /// degree tilt, and the recorded rotation applied last.
+        /// (1,0,0,0); a row without a quaternion keeps the last pose. The transform is rebuilt from
+        /// scratch each step with scale, offset and a -90 degree tilt, and the recorded rotation
+        /// applied last.
         /// </summary>
         void ApplyQuaternion(Int32 itemNo)
         {
@@ -736,6 +747,8 @@ namespace _3DKATE_OrientationViewer
             double Qz = 0;
 
             QMag = System.Math.Sqrt((QuatW[itemNo] * QuatW[itemNo]) + (QuatX[itemNo] * QuatX[itemNo]) + (QuatY[itemNo] * QuatY[itemNo]) + (QuatZ[itemNo] * QuatZ[itemNo]));
+            if (QMag == 0)
+                return;
             Qw = QuatW[itemNo] / QMag;
             Qx = QuatX[itemNo] / QMag;
             Qy = QuatY[itemNo] / QMag;
@@ -826,19 +839,23 @@ namespace _3DKATE_OrientationViewer
         /// <summary>
         /// Each await yields to the UI thread, so the stop, scroll and rate handlers run between
         /// steps on the same thread without locking; the loop ends when DisplayFWD clears or the
-        /// index reaches RowCount - 5.
+        /// index reaches RowCount - 5, and Start while it runs only resumes it.
         /// </summary>
         async void btnStartClick(object sender, RoutedEventArgs e)
         {
             InitRealTimeStart(DisplayIndex);
             DisplayFWD = true;
-            
+            if (PlaybackRunning == true)
+                return;
+            PlaybackRunning = true;
             
             while (DisplayFWD && (DisplayIndex < (RowCount - 5)))
             {
 
                 // The delay comes before each step, so even the first step waits.
                 await Task.Delay(msecDelay);
+                if (DisplayFWD == false)
+                    break;
 
                 if(RealTimeDisplay == true)
                 {
@@ -883,14 +900,16 @@ namespace _3DKATE_OrientationViewer
                 // DisplayFWD is true.
                 scrollIndex.Value = DisplayIndex;
             }
+            PlaybackRunning = false;
+            DisplayFWD = false;
         }
 
 
         void btnStopClick(object sender, RoutedEventArgs e)
         {
 
-            // Only clears the flag; a step already waiting on its delay still draws once before
-            // the loop ends.
+            // Only clears the flag; a step already waiting on its delay ends the loop without
+            // drawing.
             DisplayFWD = false;
 
             
