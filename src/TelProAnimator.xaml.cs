@@ -36,7 +36,7 @@ namespace _3DKATE_OrientationViewer
         /// Holds every field of the file in reading order with row boundaries dropped, so header
         /// values and data rows are found purely by flat index arithmetic.
         /// </summary>
-        string [] CSVDtata = new string[1000000];
+        string [] CSVData = new string[1000000];
         Int32 CSVDataLength = 0;
         /// <summary>
         /// Stride between data rows in the flat array, set from the file's column count; a row with
@@ -117,8 +117,8 @@ namespace _3DKATE_OrientationViewer
         Int32 quatFieldOffset = 30;
         Int32 tiltAngleOffset = 24;
         Int32 RollRateOffset = 25;
-        Int32 GPSFixStatIndex = 16;
-        Int32 BaroAltitudeIndex = 4;
+        Int32 GPSFixStatOffset = 16;
+        Int32 BaroAltitudeOffset = 4;
 
         // header field positions
         Int32 FileTypeIndex = 1;
@@ -163,8 +163,8 @@ namespace _3DKATE_OrientationViewer
         float Stage1BOTime = 0;
         float Stage2BOTime = 0;
         float Stage3BOTime = 0;
-        float Stage2Startime = 0;
-        float Stage3Startime = 0;
+        float Stage2StartTime = 0;
+        float Stage3StartTime = 0;
         float MainChuteTime = 0;
         float LandingTime = 0;
         float FileType = 0;
@@ -408,7 +408,7 @@ namespace _3DKATE_OrientationViewer
                 string[] fields = parser.ReadFields();
                 foreach (string field in fields.Take(1000000 - icount))
                 {
-                    CSVDtata[icount] = field;
+                    CSVData[icount] = field;
                     icount++;
                 }
             }
@@ -426,25 +426,25 @@ namespace _3DKATE_OrientationViewer
         {
             Int32 i = 0;
             Int32 ReadPointer = 0;
-            Boolean GotQuat = false;
+            Boolean QuatMissing = false;
             float prevTimeSec = 0;
             float simIncr = 0;
             Boolean GotFirstTime = false;
             Boolean FirstSwitch = false;
 
-            RocketID = CSVDtata[RocketIDIndex];
-            MotorID = CSVDtata[MotorIDIndex];
-            DateID = CSVDtata[DateIDIndex];
-            FlyerID = CSVDtata[FlyerIDIndex];
-            LocationID = CSVDtata[LocationIDIndex];
-            AltUnits = CSVDtata[AltUnitsIndex];
-            VelUnits = CSVDtata[VelUnitsIndex];
-            AccUnits = CSVDtata[AccUnitsIndex];
+            RocketID = CSVData[RocketIDIndex];
+            MotorID = CSVData[MotorIDIndex];
+            DateID = CSVData[DateIDIndex];
+            FlyerID = CSVData[FlyerIDIndex];
+            LocationID = CSVData[LocationIDIndex];
+            AltUnits = CSVData[AltUnitsIndex];
+            VelUnits = CSVData[VelUnitsIndex];
+            AccUnits = CSVData[AccUnitsIndex];
 
             // The empty bodies are intended: TryParse leaves 0 on failure, and 0 then fails the
             // format check below.
-            if (float.TryParse(CSVDtata[FileTypeIndex], out FileType)) { }
-            if (float.TryParse(CSVDtata[FileColumnsIndex], out FileColumns)) { }
+            if (float.TryParse(CSVData[FileTypeIndex], out FileType)) { }
+            if (float.TryParse(CSVData[FileColumnsIndex], out FileColumns)) { }
 
 
             if (FileType == 1 && (((int)FileColumns >= MinFileColumns)))
@@ -453,14 +453,14 @@ namespace _3DKATE_OrientationViewer
                 ColumnCount = (Int32)FileColumns;
                 TimeSwitchIndex = 0;
 
-                if (float.TryParse(CSVDtata[ApogeeTimeIndex], out ApogeeTime)) { }
-                if (float.TryParse(CSVDtata[Stage1BOTimeIndex], out Stage1BOTime)) { }
-                if (float.TryParse(CSVDtata[Stage2BOTimeIndex], out Stage2BOTime)) { }
-                if (float.TryParse(CSVDtata[Stage3BOTimeIndex], out Stage3BOTime)) { }
-                if (float.TryParse(CSVDtata[Stage2StartTimeIndex], out Stage2Startime)) { }
-                if (float.TryParse(CSVDtata[Stage3StartTimeIndex], out Stage3Startime)) { }
-                if (float.TryParse(CSVDtata[MainDeployTimeIndex], out MainChuteTime)) { }
-                if (float.TryParse(CSVDtata[LandedTimeIndex], out LandingTime)) { }
+                if (float.TryParse(CSVData[ApogeeTimeIndex], out ApogeeTime)) { }
+                if (float.TryParse(CSVData[Stage1BOTimeIndex], out Stage1BOTime)) { }
+                if (float.TryParse(CSVData[Stage2BOTimeIndex], out Stage2BOTime)) { }
+                if (float.TryParse(CSVData[Stage3BOTimeIndex], out Stage3BOTime)) { }
+                if (float.TryParse(CSVData[Stage2StartTimeIndex], out Stage2StartTime)) { }
+                if (float.TryParse(CSVData[Stage3StartTimeIndex], out Stage3StartTime)) { }
+                if (float.TryParse(CSVData[MainDeployTimeIndex], out MainChuteTime)) { }
+                if (float.TryParse(CSVData[LandedTimeIndex], out LandingTime)) { }
 
                 // data rows start after the header
                 for (i = LastHeaderIndex + 1; i + ColumnCount <= CSVDataLength; i += ColumnCount)
@@ -468,17 +468,17 @@ namespace _3DKATE_OrientationViewer
 
                     // With LastHeaderIndex 395 and a stride of 36, row 0 starts at field 396 and
                     // row 1 at 432, so row 1's tilt is field 432 + 24 = 456.
-                    TimeSec[ReadPointer] = CSVDtata[i];
-                    TiltAngle[ReadPointer] = CSVDtata[i + tiltAngleOffset];
+                    TimeSec[ReadPointer] = CSVData[i];
+                    TiltAngle[ReadPointer] = CSVData[i + tiltAngleOffset];
 
-                    AccAltitude[ReadPointer] = CSVDtata[i + AccAltitudeOffset];
-                    AccVelocity[ReadPointer] = CSVDtata[i + AccVelocityOffset];
-                    GPSAltitude[ReadPointer] = CSVDtata[i + GPSAltitudeOffset];
-                    GPSVelocity[ReadPointer] = CSVDtata[i + GPSVelocityOffset];
-                    RollRate[ReadPointer] = CSVDtata[i + RollRateOffset];
-                    GPSfixStat[ReadPointer] = CSVDtata[i + GPSFixStatIndex];
-                    BaroAltitude[ReadPointer] = CSVDtata[i + BaroAltitudeIndex];
-                    AccAcceleration[ReadPointer] = CSVDtata[i + AccAccelerationOffset];
+                    AccAltitude[ReadPointer] = CSVData[i + AccAltitudeOffset];
+                    AccVelocity[ReadPointer] = CSVData[i + AccVelocityOffset];
+                    GPSAltitude[ReadPointer] = CSVData[i + GPSAltitudeOffset];
+                    GPSVelocity[ReadPointer] = CSVData[i + GPSVelocityOffset];
+                    RollRate[ReadPointer] = CSVData[i + RollRateOffset];
+                    GPSfixStat[ReadPointer] = CSVData[i + GPSFixStatOffset];
+                    BaroAltitude[ReadPointer] = CSVData[i + BaroAltitudeOffset];
+                    AccAcceleration[ReadPointer] = CSVData[i + AccAccelerationOffset];
 
                     // The first positive time becomes the base step simIncr; later rows flag the
                     // first gap where gap minus step exceeds the step. Example: first time 0.01,
@@ -523,43 +523,43 @@ namespace _3DKATE_OrientationViewer
 
 
                     
-                    // Once any component fails, GotQuat stays true and the && zeroes every later
-                    // component of that row even if it parses; earlier components keep their
+                    // Once any component fails, QuatMissing stays true and the && zeroes every
+                    // later component of that row even if it parses; earlier components keep their
                     // values, and W restarts the check for each row.
-                    if (float.TryParse(CSVDtata[i + quatFieldOffset], out QuatW[ReadPointer]))
+                    if (float.TryParse(CSVData[i + quatFieldOffset], out QuatW[ReadPointer]))
                     {
-                        GotQuat = false;
+                        QuatMissing = false;
                     }
                     else
                     {
-                        GotQuat = true;
+                        QuatMissing = true;
                         QuatW[ReadPointer] = 0;
                     }
-                    if (float.TryParse(CSVDtata[i + quatFieldOffset + 1], out QuatX[ReadPointer]) && (GotQuat == false))
+                    if (float.TryParse(CSVData[i + quatFieldOffset + 1], out QuatX[ReadPointer]) && (QuatMissing == false))
                     {
-                        GotQuat = false;
+                        QuatMissing = false;
                     }
                     else
                     {
-                        GotQuat = true;
+                        QuatMissing = true;
                         QuatX[ReadPointer] = 0;
                     }
-                    if (float.TryParse(CSVDtata[i + quatFieldOffset + 2], out QuatY[ReadPointer]) && (GotQuat == false))
+                    if (float.TryParse(CSVData[i + quatFieldOffset + 2], out QuatY[ReadPointer]) && (QuatMissing == false))
                     {
-                        GotQuat = false;
+                        QuatMissing = false;
                     }
                     else
                     {
-                        GotQuat = true;
+                        QuatMissing = true;
                         QuatY[ReadPointer] = 0;
                     }
-                    if (float.TryParse(CSVDtata[i + quatFieldOffset + 3], out QuatZ[ReadPointer]) && (GotQuat == false))
+                    if (float.TryParse(CSVData[i + quatFieldOffset + 3], out QuatZ[ReadPointer]) && (QuatMissing == false))
                     {
-                        GotQuat = false;
+                        QuatMissing = false;
                     }
                     else
                     {
-                        GotQuat = true;
+                        QuatMissing = true;
                         QuatZ[ReadPointer] = 0;
                     }
                     // Ends as the index of the last parsed row, one less than the number of rows.
@@ -725,9 +725,9 @@ namespace _3DKATE_OrientationViewer
             txtMotorOn.Content = "";
             if ((fltTimeSec[itemNo] > 0) && (Stage1BOTime > 0) && (fltTimeSec[itemNo] <= Stage1BOTime))
                 txtMotorOn.Content = "1st Motor On";
-            if ((fltTimeSec[itemNo] >= Stage2Startime) && (Stage2Startime > 0) && (fltTimeSec[itemNo] <= Stage2BOTime))
+            if ((fltTimeSec[itemNo] >= Stage2StartTime) && (Stage2StartTime > 0) && (fltTimeSec[itemNo] <= Stage2BOTime))
                 txtMotorOn.Content = "2nd Motor On";
-            if ((fltTimeSec[itemNo] >= Stage3Startime) && (Stage3Startime > 0) && (fltTimeSec[itemNo] <= Stage3BOTime))
+            if ((fltTimeSec[itemNo] >= Stage3StartTime) && (Stage3StartTime > 0) && (fltTimeSec[itemNo] <= Stage3BOTime))
                 txtMotorOn.Content = "3rd Motor On";
 
         }
