@@ -219,10 +219,8 @@ namespace _3DKATE_OrientationViewer
         {
             base.OnInitialized(e);
 
-            Int32  ArgCount = 0;
             string[] arguments = Environment.GetCommandLineArgs();
-            ArgCount = arguments.Count();
-            if(ArgCount > 1)
+            if(arguments.Count() > 1)
                 PassedFileName = arguments[1];
             
             
@@ -402,11 +400,11 @@ namespace _3DKATE_OrientationViewer
 
             parser.TextFieldType = Microsoft.VisualBasic.FileIO.FieldType.Delimited;
             parser.SetDelimiters(",");
-            while (!parser.EndOfData && icount < 1000000)
+            while (!parser.EndOfData && icount < CSVData.Length)
             {
                 //Processing row
                 string[] fields = parser.ReadFields();
-                foreach (string field in fields.Take(1000000 - icount))
+                foreach (string field in fields.Take(CSVData.Length - icount))
                 {
                     CSVData[icount] = field;
                     icount++;
@@ -518,7 +516,7 @@ namespace _3DKATE_OrientationViewer
                         startTimeIndex = ReadPointer;
                         // Real-time mode advances one row per 10 ms of wall clock before the
                         // switch row.
-                        simTimeInc_ms = (Int32)10;
+                        simTimeInc_ms = 10;
                     }
 
 
@@ -951,13 +949,9 @@ namespace _3DKATE_OrientationViewer
 
         Int32 GetNextDisplayIndex(Int32 cTimems)
         {
-            Int32 nextIndex;
-
             // Integer division drops partial rows: 25 ms at 10 ms per row gives 2 rows past the
             // start.
-            nextIndex = startTimeIndex + (Int32)(cTimems / simTimeInc_ms);
-
-            return nextIndex;
+            return startTimeIndex + cTimems / simTimeInc_ms;
         }
 
         /// <summary>
@@ -967,7 +961,6 @@ namespace _3DKATE_OrientationViewer
         /// </summary>
         void btnGetDataClick(object sender, RoutedEventArgs e)
         {
-            string sFileName=string.Empty;
             string filePath = string.Empty;
 
             string sFileLocation = Environment.GetFolderPath(Environment.SpecialFolder.Personal)+"\\TelemetryPro\\FlightData";
